@@ -22,4 +22,9 @@ public interface IPluginContext
     /// <remarks>Per-plugin scoped rather than the whole settings dictionary so one plugin can't accidentally (or deliberately)
     /// read another plugin's configuration.</remarks>
     IReadOnlyDictionary<string, string> Configuration { get; }
+
+    /// <summary>A header line written at the top of each raw-log session; null or empty for none.</summary>
+    string? SerialHeader { get; }
+
+    IRawLog RawLog { get; }
 }

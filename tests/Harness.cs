@@ -1,0 +1,107 @@
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+using ObteFen.Example;
+using ObteFen.Plugin.SDK;
+
+namespace ObteFen.Plugins.Tests;
+
+/// <summary>
+/// Starts one plugin as the example host joins it (its plugins.json entry, bus and context),
+/// records the bus events and the log lines.
+/// </summary>
+public sealed class Harness : IAsyncDisposable
+{
+    public InMemoryEventBus Bus { get; } = new();
+    public ConcurrentQueue<DeviceEvent> Events { get; } = new();
+    public LogCapture Logs { get; } = new();
+    public IPlugin Plugin { get; }
+    public PluginContext Context { get; }
+    private readonly ILoggerFactory _loggers;
+    private readonly IDisposable _sub;
+
+    public Harness(string id, string assembly, string type, Dictionary<string, string> config, string? serialHeader = null)
+    {
+        _loggers = LoggerFactory.Create(b => b.AddProvider(Logs).SetMinimumLevel(LogLevel.Debug));
+        _sub = Bus.Subscribe(null, (e, _) => { Events.Enqueue(e); return ValueTask.CompletedTask; });
+        var entry = new PluginEntry
+        {
+            Id = id, Assembly = $"ObteFen.Plugin.{assembly}.dll", Type = $"ObteFen.Plugin.{assembly}.{type}",
+            Configuration = config, SerialHeader = serialHeader,
+        };
+        Plugin = entry.CreatePlugin();
+        Context = entry.CreateContext(Bus, _loggers);
+    }
+
+    public static async Task<Harness> StartAsync(string id, string assembly, string type,
+        Dictionary<string, string> config, string? serialHeader = null)
+    {
+        var h = new Harness(id, assembly, type, config, serialHeader);
+        await h.Plugin.StartAsync(h.Context, CancellationToken.None);
+        return h;
+    }
+
+    public List<DeviceEvent> Of(string type) => Events.Where(e => e.Type == type).ToList();
+
+    /// <summary>Waits until <paramref name="done"/> holds, or fails after the timeout.</summary>
+    public static async Task Until(Func<bool> done, int seconds = 15)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException("Condition not met in time.");
+            await Task.Delay(50);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await Plugin.StopAsync(CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(20));
+        await Plugin.DisposeAsync();
+        _sub.Dispose();
+        _loggers.Dispose();
+    }
+}
+
+public sealed class LogCapture : ILoggerProvider
+{
+    public ConcurrentQueue<(LogLevel Level, string Message)> Lines { get; } = new();
+    public bool Has(LogLevel level, string text) => Lines.Any(l => l.Level == level && l.Message.Contains(text));
+    public ILogger CreateLogger(string categoryName) => new Logger(this);
+    public void Dispose() { }
+
+    private sealed class Logger(LogCapture owner) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+            Func<TState, Exception?, string> formatter) => owner.Lines.Enqueue((logLevel, formatter(state, exception)));
+    }
+}
+
+/// <summary>A loopback TCP server that sends each accepted client the given lines, then closes.</summary>
+public sealed class LineServer : IDisposable
+{
+    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+    public LineServer(params string[] lines)
+    {
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                using var client = await _listener.AcceptTcpClientAsync();
+                using var writer = new StreamWriter(client.GetStream());
+                foreach (var line in lines) await writer.WriteAsync(line + "\n");
+                await writer.FlushAsync();
+                // Held open a moment so the plugin reads every line before the close.
+                await Task.Delay(300);
+            }
+        });
+    }
+
+    public void Dispose() => _listener.Stop();
+}
