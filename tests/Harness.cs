@@ -105,3 +105,25 @@ public sealed class LineServer : IDisposable
 
     public void Dispose() => _listener.Stop();
 }
+
+/// <summary>A socat pty pair: the plugin opens <see cref="PortName"/>, the test plays the device on <see cref="DeviceEnd"/>.</summary>
+public sealed class PtyPair : IDisposable
+{
+    private readonly System.Diagnostics.Process _socat;
+    private readonly string _dir = Directory.CreateTempSubdirectory("pty").FullName;
+    public string PortName => Path.Combine(_dir, "port");
+    public string DeviceEnd => Path.Combine(_dir, "device");
+
+    public PtyPair()
+    {
+        _socat = System.Diagnostics.Process.Start("socat",
+            $"pty,raw,echo=0,link={PortName} pty,raw,echo=0,link={DeviceEnd}");
+        Harness.Until(() => File.Exists(PortName) && File.Exists(DeviceEnd), 5).GetAwaiter().GetResult();
+    }
+
+    public void Dispose()
+    {
+        _socat.Kill();
+        _socat.WaitForExit();
+    }
+}

@@ -1,0 +1,43 @@
+using System.Text;
+
+namespace ObteFen.Plugins.Tests;
+
+// Run under README's test command: the ttyshim stand-in gives the pty the modem lines that
+// BarcodePlugin's DtrEnable needs.
+public class SerialPortTests
+{
+    [Fact]
+    public async Task Barcode_scanned_on_the_port_arrives_as_one_scan_event()
+    {
+        using var pty = new PtyPair();
+        await using var h = await Harness.StartAsync("barcode", "Barcode", "BarcodePlugin", new() { ["PortName"] = pty.PortName });
+        Assert.False(h.Logs.Has(Microsoft.Extensions.Logging.LogLevel.Warning, "could not open"));
+
+        await File.WriteAllTextAsync(pty.DeviceEnd, "ABC123\r");
+
+        await Harness.Until(() => h.Of("scan").Count == 1);
+        var scan = Assert.Single(h.Of("scan"));
+        Assert.Equal("ABC123", scan.Data["barcode"]);
+        Assert.Equal("barcode", scan.Source);
+    }
+
+    [Fact]
+    public async Task Serial_line_arrives_as_serial_data_and_serial_write_reaches_the_device()
+    {
+        using var pty = new PtyPair();
+        await using var h = await Harness.StartAsync("serial", "Serial", "SerialPlugin", new() { ["PortName"] = pty.PortName });
+        await using var device = new FileStream(pty.DeviceEnd, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, useAsync: false);
+
+        device.Write("W: 12.50 kg\r"u8);
+        device.Flush();
+        await Harness.Until(() => h.Of("serial-data").Count == 1);
+        Assert.Equal("W: 12.50 kg", h.Of("serial-data")[0].Data["line"]);
+
+        await h.Bus.PublishAsync(new() { Source = "host", Type = "serial-write", Data = new Dictionary<string, object> { ["text"] = "TARE\r" } });
+        var buf = new byte[5];
+        var read = 0;
+        var reading = Task.Run(() => { while (read < 5) read += device.Read(buf, read, 5 - read); });
+        await reading.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal("TARE\r", Encoding.ASCII.GetString(buf));
+    }
+}
