@@ -101,7 +101,7 @@ public sealed partial class EsslPlugin : IPlugin
             try
             {
                 // The gate lets only one device session run at a time. The fetch command also
-                // calls PullAsync, and it should take the same gate, because a second connection
+                // calls PullAsync and takes the same gate, because a second connection
                 // would run while the device is disabled.
                 await _gate.WaitAsync(ct);
                 try
@@ -337,6 +337,56 @@ public sealed partial class EsslPlugin : IPlugin
         _context!.Logger.LogInformation(
             "eSSL fetch re-sent {Count} punch(es) for {From:yyyy-MM-dd} → {To:yyyy-MM-dd}{Truncated} (cursor unchanged).",
             batch.Count, from, to, matched.Count > batch.Count ? $" of {matched.Count}, capped at {max}" : "");
+    }
+
+    /// <summary>
+    /// The <c>essl-fetch</c> handler: resolves the range and mode, runs the fetch under the gate the
+    /// poll loop takes, and answers with one <c>essl-fetch-result</c> event. A terminal that cannot be
+    /// reached gives ok=false with its message rather than throwing out of the bus handler.
+    /// </summary>
+    private async ValueTask FetchAsync(DeviceEvent cmd, CancellationToken ct)
+    {
+        var result = new Dictionary<string, object?> { ["command"] = "essl-fetch" };
+        if (cmd.Data.TryGetValue("commandId", out var cid))
+            result["commandId"] = cid;
+        var mode = (Text(cmd, "mode") ?? "events").Trim().ToLowerInvariant();
+        result["mode"] = mode;
+
+        var (from, to, error) = ResolveRange(cmd);
+        if (error is null && mode is not ("events" or "summary"))
+            error = "Unknown mode '" + mode + "' — use \"events\" or \"summary\".";
+        if (error is null)
+        {
+            result["fromDate"] = from!.Value.ToString("yyyy-MM-ddTHH:mm:ss");
+            result["toDate"] = to!.Value.ToString("yyyy-MM-ddTHH:mm:ss");
+            await _gate.WaitAsync(ct);
+            try
+            {
+                await RunFetchAsync(cmd, _options, mode, from.Value, to.Value, result, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                error = ex.Message;
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        }
+        if (error is not null)
+        {
+            result["ok"] = false;
+            result["error"] = error;
+            _context!.Logger.LogWarning("eSSL fetch failed: {Error}", error);
+        }
+
+        await _context!.Bus.PublishAsync(new DeviceEvent
+        {
+            Source = Id,
+            Type = "essl-fetch-result",
+            TimestampUtc = DateTimeOffset.UtcNow,
+            Data = result!
+        }, ct);
     }
 
     private static (DateTime? From, DateTime? To, string? Error) ResolveRange(DeviceEvent cmd)

@@ -29,11 +29,11 @@ internal static class ZkProtocol
 
     /// <summary>TCP frames are prefixed with the two machine-prepare words + the inner packet length.</summary>
     private const ushort MACHINE_PREPARE_1 = 0x50 << 0 | 0x50 << 8;       // 'P','P'
-    private const ushort MACHINE_PREPARE_2 = 0x7D << 0 | 0x82 << 8;
+    private const ushort MACHINE_PREPARE_2 = 0x82 << 0 | 0x7D << 8;
     public const int TcpHeaderLength = 8;
 
     /// <summary>
-    /// Wraps a serialized payload for TCP transport: 8-byte header {0x5050, 0x827D,
+    /// Wraps a serialized payload for TCP transport: 8-byte header {0x5050, 0x7D82,
     /// uint32 length} followed by the actual packet (inner checksum still included).
     /// </summary>
     public static byte[] BuildTcpPacket(int command, int sessionId, int replyId, ReadOnlySpan<byte> data)
