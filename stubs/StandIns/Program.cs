@@ -13,8 +13,22 @@ switch (args.FirstOrDefault())
             await Task.Delay(Timeout.Infinite);
         }
         break;
+    case "modbus" when args.Length >= 2:
+        using (var plc = new ModbusPlc(int.Parse(args[1])))
+        {
+            // Values as holding=1,2,3 input=4,5 coils=1,0,1 (from address 0).
+            foreach (var (kind, values) in args.Skip(2).Select(a => (a.Split('=')[0], a.Split('=')[1].Split(','))))
+            {
+                if (kind == "holding") plc.Holding = values.Select(ushort.Parse).ToArray();
+                if (kind == "input") plc.Input = values.Select(ushort.Parse).ToArray();
+                if (kind == "coils") plc.Coils = values.Select(v => v == "1").ToArray();
+            }
+            Console.Error.WriteLine($"Modbus PLC stand-in on 127.0.0.1:{plc.Port}");
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
-        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv]");
+        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv] | modbus <port> [holding=..] [input=..] [coils=..]");
         return 2;
 }
 return 0;
