@@ -27,8 +27,19 @@ switch (args.FirstOrDefault())
             await Task.Delay(Timeout.Infinite);
         }
         break;
+    case "opcua" when args.Length >= 2:
+        using (var server = new OpcUaServer(int.Parse(args[1])))
+        {
+            // Node values as ns=2;s=Temperature=21.5 (the last '=' ends the node id).
+            foreach (var a in args.Skip(2))
+                server.Values[a[..a.LastIndexOf('=')]] = a[(a.LastIndexOf('=') + 1)..];
+            Console.Error.WriteLine($"OPC UA server stand-in on opc.tcp://127.0.0.1:{server.Port}");
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
-        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv] | modbus <port> [holding=..] [input=..] [coils=..]");
+        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv] | modbus <port> [holding=..] [input=..] [coils=..]"
+            + " | opcua <port> [nodeId=value ...]");
         return 2;
 }
 return 0;
