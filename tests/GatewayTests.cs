@@ -13,20 +13,15 @@ public class GatewayTests
         Environment.SetEnvironmentVariable("OBTEFEN_DATA", Directory.CreateTempSubdirectory("obtefen-tests").FullName);
 
     [Fact]
-    public async Task Host_starts_the_plugins_json_relays_a_command_line_and_stops_them_all()
+    public async Task Host_starts_example_plugins_json_relays_a_command_line_and_stops_them_all()
     {
-        var json = Path.GetTempFileName();
-        File.WriteAllText(json, """
-            [ { "Id": "serial", "Assembly": "ObteFen.Plugin.Serial.dll", "Type": "ObteFen.Plugin.Serial.SerialPlugin", "Configuration": { "PortName": "" } },
-              { "Id": "camera", "Assembly": "ObteFen.Plugin.Camera.dll", "Type": "ObteFen.Plugin.Camera.CameraPlugin", "Configuration": {} } ]
-            """);
         var logs = new LogCapture();
         using var loggers = LoggerFactory.Create(b => b.AddProvider(logs));
         var output = new StringWriter();
         using var stop = new CancellationTokenSource();
-        var input = new StringReader("""{"Type": "capture", "Data": {"n": 3, "x": 1.5, "ok": true, "tags": ["a"], "sub": {"k": "v"}}}""" + "\n");
+        var input = new StringReader("""{"Type": "capture", "Data": {"n": 3}}""" + "\n");
 
-        var run = Gateway.RunAsync(json, input, output, loggers, stop.Token);
+        var run = Gateway.RunAsync(Path.Combine(AppContext.BaseDirectory, "plugins.json"), input, output, loggers, stop.Token);
         await Harness.Until(() => output.ToString().Contains("capture"));
         stop.Cancel();
         await run.WaitAsync(TimeSpan.FromSeconds(20));
@@ -35,10 +30,10 @@ public class GatewayTests
         Assert.Equal("capture", evt.GetProperty("Type").GetString());
         Assert.Equal("host", evt.GetProperty("Source").GetString());
         Assert.Equal(3, evt.GetProperty("Data").GetProperty("n").GetInt32());
-        Assert.True(logs.Has(LogLevel.Warning, "Serial plugin: no PortName configured; idling"));
         Assert.True(logs.Has(LogLevel.Information, "Camera (no source) would capture"));
-        Assert.True(logs.Has(LogLevel.Information, "Serial plugin stopped."));
-        Assert.True(logs.Has(LogLevel.Information, "Camera plugin stopped."));
+        // Every plugin but the camera idles with its own warning, and every one is stopped.
+        Assert.Equal(13, logs.Lines.Count(l => l.Level == LogLevel.Warning && l.Message.Contains("configured; idling")));
+        Assert.Equal(14, logs.Lines.Count(l => l.Message.Contains("plugin stopped.")));
     }
 
     [Fact]

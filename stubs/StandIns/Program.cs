@@ -37,9 +37,16 @@ switch (args.FirstOrDefault())
             await Task.Delay(Timeout.Infinite);
         }
         break;
+    case "tally" when args.Length >= 3:
+        using (var tally = new TallyServer(args[2], int.Parse(args[1])))
+        {
+            Console.Error.WriteLine($"Tally XML server stand-in on http://127.0.0.1:{tally.Port}/ serving {args[2]}");
+            await Task.Delay(Timeout.Infinite);
+        }
+        break;
     default:
         Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv] | modbus <port> [holding=..] [input=..] [coils=..]"
-            + " | opcua <port> [nodeId=value ...]");
+            + " | opcua <port> [nodeId=value ...] | tally <port> <folder of company.xml, vouchers.xml, masters.xml>");
         return 2;
 }
 return 0;

@@ -1,4 +1,4 @@
-using ObteFen.Plugin.Sdk;
+using ObteFen.Plugin.SDK;
 
 namespace ObteFen.Plugin.Tally.Xml;
 

@@ -1,5 +1,5 @@
 using System.Xml;
-using ObteFen.Plugin.Sdk;
+using ObteFen.Plugin.SDK;
 
 namespace ObteFen.Plugin.Tally.Xml;
 

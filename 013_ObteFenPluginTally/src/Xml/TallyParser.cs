@@ -58,18 +58,18 @@ internal static class TallyParser
             }
 
             vouchers.Add(new TallyVoucher(
-                RemoteId:      Value(node, "GUID")?.Trim(),
+                Guid:          Value(node, "GUID")?.Trim(),
                 AlterId:       Long(Value(node, "ALTERID")),
                 MasterId:      Long(Value(node, "MASTERID")),
                 Date:          Date(Value(node, "DATE")),
                 VoucherType:   Value(node, "VOUCHERTYPENAME") ?? Attr(node, "VCHTYPE"),
                 VoucherNumber: Value(node, "VOUCHERNUMBER"),
-                Party:         Value(node, "PARTYLEDGERNAME") ?? Value(node, "PARTYNAME"),
+                PartyLedger:   Value(node, "PARTYLEDGERNAME") ?? Value(node, "PARTYNAME"),
                 Narration:     Value(node, "NARRATION"),
                 Reference:     Value(node, "REFERENCE"),
-                Cancelled:     Bool(Value(node, "ISCANCELLED")),
-                Optional:      Bool(Value(node, "ISOPTIONAL")),
-                Ledgers:       ledgers,
+                IsCancelled:   Bool(Value(node, "ISCANCELLED")),
+                IsOptional:    Bool(Value(node, "ISOPTIONAL")),
+                Entries:       ledgers,
                 Inventory:     items));
         }
         return vouchers;
@@ -91,7 +91,7 @@ internal static class TallyParser
             {
                 if (field.HasElements) continue; // structured sub-trees are read explicitly below.
                 var key = Camel(field.Name.LocalName);
-                if (key is "name" or "alterId" or "masterId" or "guid") continue;
+                if (key is "name" or "alterid" or "masterid" or "guid") continue;
                 var text = field.Value.Trim();
                 if (text.Length > 0) fields[key] = text;
             }
@@ -119,7 +119,7 @@ internal static class TallyParser
                 Name:     name.Trim(),
                 AlterId:  Long(Value(node, "ALTERID")),
                 MasterId: Long(Value(node, "MASTERID")),
-                RemoteId: Value(node, "GUID")?.Trim(),
+                Guid:     Value(node, "GUID")?.Trim(),
                 Fields:   fields));
         }
         return masters;
