@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.Net;
 using System.Net.Sockets;
 
 namespace ObteFen.StandIns;
@@ -9,63 +8,36 @@ namespace ObteFen.StandIns;
 /// it is given (from address 0), answers functions 01, 03 and 04, and an exception response
 /// (illegal data address) for a read outside what it holds.
 /// </summary>
-public sealed class ModbusPlc : IDisposable
+public sealed class ModbusPlc(int port = 0) : TcpStandIn(port)
 {
-    private readonly TcpListener _listener;
     public ushort[] Holding { get; set; } = [];
     public ushort[] Input { get; set; } = [];
     public bool[] Coils { get; set; } = [];
 
-    public ModbusPlc(int port = 0)
+    protected override async Task ServeAsync(NetworkStream stream)
     {
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync();
-    }
-
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-    private async Task AcceptLoopAsync()
-    {
+        var request = new byte[12];
         while (true)
         {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => ServeAsync(client));
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
-    {
-        using var _ = client;
-        var stream = client.GetStream();
-        var request = new byte[12];
-        try
-        {
-            while (true)
+            await stream.ReadExactlyAsync(request);
+            var function = request[7];
+            var start = BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(8));
+            var count = BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(10));
+            byte[] pdu = function switch
             {
-                await stream.ReadExactlyAsync(request);
-                var function = request[7];
-                var start = BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(8));
-                var count = BinaryPrimitives.ReadUInt16BigEndian(request.AsSpan(10));
-                byte[] pdu = function switch
-                {
-                    0x01 when start + count <= Coils.Length => Pack(function, Coils.Skip(start).Take(count).ToArray()),
-                    0x03 when start + count <= Holding.Length => Pack(function, Holding.AsSpan(start, count)),
-                    0x04 when start + count <= Input.Length => Pack(function, Input.AsSpan(start, count)),
-                    0x01 or 0x03 or 0x04 => [(byte)(function | 0x80), 0x02],
-                    _ => [(byte)(function | 0x80), 0x01],
-                };
-                var reply = new byte[7 + pdu.Length];
-                request.AsSpan(0, 4).CopyTo(reply); // same transaction and protocol id
-                BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4), (ushort)(pdu.Length + 1));
-                reply[6] = request[6];
-                pdu.CopyTo(reply, 7);
-                await stream.WriteAsync(reply);
-            }
+                0x01 when start + count <= Coils.Length => Pack(function, Coils.Skip(start).Take(count).ToArray()),
+                0x03 when start + count <= Holding.Length => Pack(function, Holding.AsSpan(start, count)),
+                0x04 when start + count <= Input.Length => Pack(function, Input.AsSpan(start, count)),
+                0x01 or 0x03 or 0x04 => [(byte)(function | 0x80), 0x02],
+                _ => [(byte)(function | 0x80), 0x01],
+            };
+            var reply = new byte[7 + pdu.Length];
+            request.AsSpan(0, 4).CopyTo(reply); // same transaction and protocol id
+            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(4), (ushort)(pdu.Length + 1));
+            reply[6] = request[6];
+            pdu.CopyTo(reply, 7);
+            await stream.WriteAsync(reply);
         }
-        catch (Exception e) when (e is IOException or EndOfStreamException) { }
     }
 
     private static byte[] Pack(byte function, ReadOnlySpan<ushort> registers)
@@ -87,6 +59,4 @@ public sealed class ModbusPlc : IDisposable
             if (coils[i]) pdu[2 + i / 8] |= (byte)(1 << (i % 8));
         return pdu;
     }
-
-    public void Dispose() => _listener.Stop();
 }

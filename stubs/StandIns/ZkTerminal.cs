@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Globalization;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 
@@ -12,25 +11,15 @@ namespace ObteFen.StandIns;
 /// DISABLE / ENABLE / EXIT with ACK_OK, and CMD_ATTLOG_RRQ with PREPARE_DATA, DATA (40-byte
 /// attendance records) and ACK_OK, from the punches it holds. It computes nothing else.
 /// </summary>
-public sealed class ZkTerminal : IDisposable
+public sealed class ZkTerminal(int port = 0) : TcpStandIn(port)
 {
     private const int CmdConnect = 1000, CmdExit = 1001, CmdEnable = 1002, CmdDisable = 1003, CmdAttLog = 13;
     private const int AckOk = 2000, AckError = 2001, PrepareData = 1500, Data = 1501;
 
-    private readonly TcpListener _listener;
     private readonly List<Punch> _punches = new();
     private int _nextSession = 4321;
 
     public sealed record Punch(string UserId, DateTime Time, int Verify, int State);
-
-    public ZkTerminal(int port = 0)
-    {
-        _listener = new TcpListener(IPAddress.Loopback, port);
-        _listener.Start();
-        _ = AcceptLoopAsync();
-    }
-
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
     public void Add(string userId, DateTime time, int verify = 1, int state = 0)
     {
@@ -48,69 +37,52 @@ public sealed class ZkTerminal : IDisposable
         }
     }
 
-    private async Task AcceptLoopAsync()
+    protected override async Task ServeAsync(NetworkStream stream)
     {
+        var session = 0;
         while (true)
         {
-            TcpClient client;
-            try { client = await _listener.AcceptTcpClientAsync(); }
-            catch (Exception) { return; }
-            _ = Task.Run(() => ServeAsync(client));
-        }
-    }
-
-    private async Task ServeAsync(TcpClient client)
-    {
-        using var _ = client;
-        var stream = client.GetStream();
-        var session = 0;
-        try
-        {
-            while (true)
+            var header = await ReadExactAsync(stream, 8);
+            if (header is null) return;
+            // A frame without the terminal's header is not answered: the connection is dropped.
+            if (header[0] != 0x50 || header[1] != 0x50 || header[2] != 0x82 || header[3] != 0x7D) return;
+            var packet = await ReadExactAsync(stream, (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4)));
+            if (packet is null || packet.Length < 8) return;
+            var command = BinaryPrimitives.ReadUInt16LittleEndian(packet);
+            var replyId = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(6));
+            var sum = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(2));
+            BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), 0);
+            if (sum != Checksum(packet))
             {
-                var header = await ReadExactAsync(stream, 8);
-                if (header is null) return;
-                // A frame without the terminal's header is not answered: the connection is dropped.
-                if (header[0] != 0x50 || header[1] != 0x50 || header[2] != 0x82 || header[3] != 0x7D) return;
-                var packet = await ReadExactAsync(stream, (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4)));
-                if (packet is null || packet.Length < 8) return;
-                var command = BinaryPrimitives.ReadUInt16LittleEndian(packet);
-                var replyId = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(6));
-                var sum = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(2));
-                BinaryPrimitives.WriteUInt16LittleEndian(packet.AsSpan(2), 0);
-                if (sum != Checksum(packet))
-                {
-                    await SendAsync(stream, AckError, session, replyId, []);
-                    continue;
-                }
+                await SendAsync(stream, AckError, session, replyId, []);
+                continue;
+            }
 
-                switch (command)
-                {
-                    case CmdConnect:
-                        session = Interlocked.Increment(ref _nextSession) & 0xFFFF;
-                        await SendAsync(stream, AckOk, session, replyId, []);
-                        break;
-                    case CmdDisable or CmdEnable:
-                        await SendAsync(stream, AckOk, session, replyId, []);
-                        break;
-                    case CmdExit:
-                        await SendAsync(stream, AckOk, session, replyId, []);
-                        return;
-                    case CmdAttLog:
-                        var records = Records();
-                        var size = new byte[4];
-                        BinaryPrimitives.WriteUInt32LittleEndian(size, (uint)records.Length);
-                        await SendAsync(stream, PrepareData, session, replyId, size);
-                        await SendAsync(stream, Data, session, replyId, records);
-                        await SendAsync(stream, AckOk, session, replyId, []);
-                        break;
-                    default:
-                        await SendAsync(stream, AckError, session, replyId, []);
-                        break;
-                }
+            switch (command)
+            {
+                case CmdConnect:
+                    session = Interlocked.Increment(ref _nextSession) & 0xFFFF;
+                    await SendAsync(stream, AckOk, session, replyId, []);
+                    break;
+                case CmdDisable or CmdEnable:
+                    await SendAsync(stream, AckOk, session, replyId, []);
+                    break;
+                case CmdExit:
+                    await SendAsync(stream, AckOk, session, replyId, []);
+                    return;
+                case CmdAttLog:
+                    var records = Records();
+                    var size = new byte[4];
+                    BinaryPrimitives.WriteUInt32LittleEndian(size, (uint)records.Length);
+                    await SendAsync(stream, PrepareData, session, replyId, size);
+                    await SendAsync(stream, Data, session, replyId, records);
+                    await SendAsync(stream, AckOk, session, replyId, []);
+                    break;
+                default:
+                    await SendAsync(stream, AckError, session, replyId, []);
+                    break;
             }
         }
-        catch (IOException) { }
     }
 
     /// <summary>40-byte records: uid, 24-byte user id, verify, packed time, state, 8 reserved.</summary>
@@ -175,6 +147,4 @@ public sealed class ZkTerminal : IDisposable
         }
         return buf;
     }
-
-    public void Dispose() => _listener.Stop();
 }
