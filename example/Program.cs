@@ -9,6 +9,7 @@ if (args.Length < 1)
     return 2;
 }
 
+// Every log level goes to stderr, so stdout carries only the event lines.
 using var loggers = LoggerFactory.Create(b => b.AddSimpleConsole(o => o.SingleLine = true)
     .AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace));
 using var stop = new CancellationTokenSource();
