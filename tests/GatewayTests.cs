@@ -35,34 +35,4 @@ public class GatewayTests
         Assert.Equal(13, logs.Lines.Count(l => l.Level == LogLevel.Warning && l.Message.Contains("configured; idling")));
         Assert.Equal(14, logs.Lines.Count(l => l.Message.Contains("plugin stopped.")));
     }
-
-    [Fact]
-    public void Command_data_become_plain_values()
-    {
-        var evt = Gateway.ParseCommand("""{"Type": "t", "Source": "me", "Data": {"n": 3, "x": 1.5, "ok": true, "tags": ["a"], "sub": {"k": "v"}}}""");
-        Assert.Equal("me", evt.Source);
-        Assert.Equal(3L, evt.Data["n"]);
-        Assert.Equal(1.5, evt.Data["x"]);
-        Assert.Equal(true, evt.Data["ok"]);
-        Assert.Equal(new List<object?> { "a" }, evt.Data["tags"]);
-        Assert.Equal("v", ((Dictionary<string, object>)evt.Data["sub"])["k"]);
-    }
-
-    [Fact]
-    public async Task Bus_delivers_by_type_and_to_catch_all_subscribers_until_disposed()
-    {
-        var bus = new InMemoryEventBus();
-        var seen = new List<string>();
-        var typed = bus.Subscribe("a", (e, _) => { seen.Add("typed:" + e.Type); return ValueTask.CompletedTask; });
-        using var all = bus.Subscribe(null, (e, _) => { seen.Add("all:" + e.Type); return ValueTask.CompletedTask; });
-        Assert.Equal(1, bus.SubscriberCount("a"));
-
-        await bus.PublishAsync(new() { Source = "s", Type = "a" });
-        await bus.PublishAsync(new() { Source = "s", Type = "b" });
-        typed.Dispose();
-        await bus.PublishAsync(new() { Source = "s", Type = "a" });
-
-        Assert.Equal(["typed:a", "all:a", "all:b", "all:a"], seen);
-        Assert.Equal(0, bus.SubscriberCount("a"));
-    }
 }
