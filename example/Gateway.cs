@@ -77,7 +77,7 @@ public static class Gateway
     /// <c>{"Type": "...", "Data": {...}, "Source": "..."}</c> to a DeviceEvent whose Data holds plain
     /// values (string, long, double, bool, dictionaries, lists), as the plugins read them.
     /// </summary>
-    public static DeviceEvent ParseCommand(string line)
+    private static DeviceEvent ParseCommand(string line)
     {
         using var doc = JsonDocument.Parse(line);
         var root = doc.RootElement;

@@ -28,11 +28,6 @@ public sealed class InMemoryEventBus : IEventBus
         return new Unsubscriber(() => { lock (_lock) _subs.Remove(sub); });
     }
 
-    public int SubscriberCount(string type)
-    {
-        lock (_lock) return _subs.Count(s => s.Type == type);
-    }
-
     private sealed class Unsubscriber(Action remove) : IDisposable
     {
         public void Dispose() => remove();

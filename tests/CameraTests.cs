@@ -1,5 +1,4 @@
-using System.Net;
-using System.Net.Sockets;
+using ObteFen.StandIns;
 
 namespace ObteFen.Plugins.Tests;
 
@@ -7,34 +6,21 @@ public class CameraTests
 {
     private static readonly byte[] Jpeg = [0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 4, 0xFF, 0xD9];
 
-    /// <summary>A local HTTP server answering every request with the JPEG bytes.</summary>
-    private static (HttpListener, string) Serve()
+    /// <summary>README's stand-in: python3's http.server on a free port, serving a folder that holds snapshot.jpg.</summary>
+    private static (StandInProcess, string) Serve()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/snapshot.jpg";
-        probe.Stop();
-        var http = new HttpListener();
-        http.Prefixes.Add(url[..(url.LastIndexOf('/') + 1)]);
-        http.Start();
-        _ = Task.Run(async () =>
-        {
-            while (http.IsListening)
-            {
-                var ctx = await http.GetContextAsync();
-                ctx.Response.ContentType = "image/jpeg";
-                await ctx.Response.OutputStream.WriteAsync(Jpeg);
-                ctx.Response.Close();
-            }
-        });
-        return (http, url);
+        var folder = Directory.CreateTempSubdirectory("snapshot").FullName;
+        File.WriteAllBytes(Path.Combine(folder, "snapshot.jpg"), Jpeg);
+        var port = TcpStandIn.FreePort();
+        var server = new StandInProcess("python3", $"-u -m http.server {port} --bind 127.0.0.1 --directory {folder}", "Serving HTTP");
+        return (server, $"http://127.0.0.1:{port}/snapshot.jpg");
     }
 
     [Fact]
     public async Task Capture_command_and_chained_scan_save_the_snapshot_and_publish_image_captured()
     {
-        var (http, url) = Serve();
-        using var _ = http;
+        var (server, url) = Serve();
+        using var _ = server;
         var dir = Directory.CreateTempSubdirectory("captures").FullName;
         await using var h = await Harness.StartAsync("camera", "Camera", "CameraPlugin",
             new() { ["SnapshotUrl"] = url, ["SaveDirectory"] = dir, ["CaptureOnScan"] = "true" });

@@ -112,11 +112,7 @@ public class EsslTests
             Assert.Equal("Could not read date 'fifth of March' — use yyyy-MM-dd.", result["error"]);
         }
 
-        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        closed.Start();
-        var port = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
-        closed.Stop();
-        await using var offline = await StartAsync(port);
+        await using var offline = await StartAsync(TcpStandIn.FreePort());
         var failed = await FetchAsync(offline, new() { ["date"] = "2026-03-05" });
         Assert.Equal(false, failed["ok"]);
         Assert.Contains("refused", (string)failed["error"], StringComparison.OrdinalIgnoreCase);

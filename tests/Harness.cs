@@ -1,9 +1,8 @@
 using System.Collections.Concurrent;
-using System.Net;
-using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 using ObteFen.Example;
 using ObteFen.Plugin.SDK;
+using ObteFen.StandIns;
 
 namespace ObteFen.Plugins.Tests;
 
@@ -80,50 +79,64 @@ public sealed class LogCapture : ILoggerProvider
     }
 }
 
-/// <summary>A loopback TCP server that sends each accepted client the given lines, then closes.</summary>
+/// <summary>
+/// One of README's stand-in commands (socat, python3 -m http.server) as its own process, started
+/// once it prints <c>ready</c> and killed on dispose.
+/// </summary>
+public sealed class StandInProcess : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+
+    public StandInProcess(string file, string arguments, string ready)
+    {
+        _process = new() { StartInfo = new(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true } };
+        var started = new TaskCompletionSource();
+        void Seen(object _, System.Diagnostics.DataReceivedEventArgs e)
+        {
+            if (e.Data?.Contains(ready) == true) started.TrySetResult();
+        }
+        _process.OutputDataReceived += Seen;
+        _process.ErrorDataReceived += Seen;
+        _process.Start();
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        if (!started.Task.Wait(TimeSpan.FromSeconds(10)))
+            throw new TimeoutException($"{file} {arguments} did not start.");
+    }
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.WaitForExit();
+    }
+}
+
+/// <summary>README's TCP line server: socat sends the first client the given lines, then closes.</summary>
 public sealed class LineServer : IDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-    public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+    private readonly StandInProcess _socat;
+    public int Port { get; } = TcpStandIn.FreePort();
 
     public LineServer(params string[] lines)
     {
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (true)
-            {
-                using var client = await _listener.AcceptTcpClientAsync();
-                using var writer = new StreamWriter(client.GetStream());
-                foreach (var line in lines) await writer.WriteAsync(line + "\n");
-                await writer.FlushAsync();
-                // Held open a moment so the plugin reads every line before the close.
-                await Task.Delay(300);
-            }
-        });
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, lines);
+        _socat = new("socat", $"-d -d -u FILE:{file} TCP-LISTEN:{Port},bind=127.0.0.1,reuseaddr", "listening on");
     }
 
-    public void Dispose() => _listener.Stop();
+    public void Dispose() => _socat.Dispose();
 }
 
 /// <summary>A socat pty pair: the plugin opens <see cref="PortName"/>, the test plays the device on <see cref="DeviceEnd"/>.</summary>
 public sealed class PtyPair : IDisposable
 {
-    private readonly System.Diagnostics.Process _socat;
+    private readonly StandInProcess _socat;
     private readonly string _dir = Directory.CreateTempSubdirectory("pty").FullName;
     public string PortName => Path.Combine(_dir, "port");
     public string DeviceEnd => Path.Combine(_dir, "device");
 
-    public PtyPair()
-    {
-        _socat = System.Diagnostics.Process.Start("socat",
-            $"pty,raw,echo=0,link={PortName} pty,raw,echo=0,link={DeviceEnd}");
-        Harness.Until(() => File.Exists(PortName) && File.Exists(DeviceEnd), 5).GetAwaiter().GetResult();
-    }
+    public PtyPair() =>
+        _socat = new("socat", $"-d -d pty,raw,echo=0,link={PortName} pty,raw,echo=0,link={DeviceEnd}", "starting data transfer loop");
 
-    public void Dispose()
-    {
-        _socat.Kill();
-        _socat.WaitForExit();
-    }
+    public void Dispose() => _socat.Dispose();
 }

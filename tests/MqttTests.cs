@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using MQTTnet;
 using MQTTnet.Server;
+using ObteFen.StandIns;
 
 namespace ObteFen.Plugins.Tests;
 
@@ -11,10 +11,7 @@ public class MqttTests
     [Fact]
     public async Task Subscribed_messages_arrive_and_bus_events_are_published_under_the_prefix_but_not_echoed()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = TcpStandIn.FreePort();
         var factory = new MqttServerFactory();
         using var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder()
             .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());

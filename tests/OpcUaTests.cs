@@ -24,11 +24,8 @@ public class OpcUaTests
     [Fact]
     public async Task An_endpoint_where_nothing_listens_is_retried_with_a_warning_until_stopped()
     {
-        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        var h = await Harness.StartAsync("opcua", "OpcUa", "OpcUaPlugin", new() { ["EndpointUrl"] = $"opc.tcp://127.0.0.1:{port}", ["NodeIds"] = "ns=2;i=1" });
+        var h = await Harness.StartAsync("opcua", "OpcUa", "OpcUaPlugin",
+            new() { ["EndpointUrl"] = $"opc.tcp://127.0.0.1:{TcpStandIn.FreePort()}", ["NodeIds"] = "ns=2;i=1" });
 
         await Harness.Until(() => h.Logs.Has(LogLevel.Warning, "retrying in 5s"));
         await h.DisposeAsync();

@@ -35,9 +35,7 @@ public class SerialPortTests
 
         await h.Bus.PublishAsync(new() { Source = "host", Type = "serial-write", Data = new Dictionary<string, object> { ["text"] = "TARE\r" } });
         var buf = new byte[5];
-        var read = 0;
-        var reading = Task.Run(() => { while (read < 5) read += device.Read(buf, read, 5 - read); });
-        await reading.WaitAsync(TimeSpan.FromSeconds(10));
+        await Task.Run(() => device.ReadExactly(buf)).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("TARE\r", Encoding.ASCII.GetString(buf));
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Xml.Linq;
 
@@ -19,15 +18,9 @@ public sealed class TallyServer : IDisposable
     public TallyServer(string folder, int port = 0)
     {
         _folder = folder;
-        if (port == 0)
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-        }
-        Port = port;
-        _http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        // HttpListener takes no port 0.
+        Port = port == 0 ? TcpStandIn.FreePort() : port;
+        _http.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _http.Start();
         _ = ServeAsync();
     }

@@ -17,6 +17,16 @@ public abstract class TcpStandIn : IDisposable
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
+    /// <summary>A loopback port nothing listens on now, for a server that cannot take port 0.</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     /// <summary>Serves one connection until it ends; the connection is closed afterwards.</summary>
     protected abstract Task ServeAsync(NetworkStream stream);
 

@@ -42,12 +42,14 @@ public sealed class ZkTerminal(int port = 0) : TcpStandIn(port)
         var session = 0;
         while (true)
         {
-            var header = await ReadExactAsync(stream, 8);
-            if (header is null) return;
+            // A closed connection ends in EndOfStreamException, which the base class takes as the end.
+            var header = new byte[8];
+            await stream.ReadExactlyAsync(header);
             // A frame without the terminal's header is not answered: the connection is dropped.
             if (header[0] != 0x50 || header[1] != 0x50 || header[2] != 0x82 || header[3] != 0x7D) return;
-            var packet = await ReadExactAsync(stream, (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4)));
-            if (packet is null || packet.Length < 8) return;
+            var packet = new byte[BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(4))];
+            if (packet.Length < 8) return;
+            await stream.ReadExactlyAsync(packet);
             var command = BinaryPrimitives.ReadUInt16LittleEndian(packet);
             var replyId = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(6));
             var sum = BinaryPrimitives.ReadUInt16LittleEndian(packet.AsSpan(2));
@@ -133,18 +135,5 @@ public sealed class ZkTerminal(int port = 0) : TcpStandIn(port)
         var complement = ~(int)sum;
         while (complement < 0) complement += 0xFFFF;
         return (ushort)complement;
-    }
-
-    private static async Task<byte[]?> ReadExactAsync(NetworkStream stream, int count)
-    {
-        var buf = new byte[count];
-        var read = 0;
-        while (read < count)
-        {
-            var n = await stream.ReadAsync(buf.AsMemory(read));
-            if (n == 0) return null;
-            read += n;
-        }
-        return buf;
     }
 }
