@@ -15,10 +15,11 @@ public class EsslTests
         if (File.Exists(cursor)) File.Delete(cursor);
     }
 
-    private static Task<Harness> StartAsync(int port, bool backfill = false) =>
+    private static Task<Harness> StartAsync(int port, bool backfill = false, int password = 0) =>
         Harness.StartAsync("essl", "Essl", "EsslPlugin", new()
         {
             ["Host"] = "127.0.0.1", ["Port"] = port.ToString(), ["PollSeconds"] = "1", ["Backfill"] = backfill.ToString(),
+            ["Password"] = password.ToString(),
         });
 
     private static ZkTerminal Terminal()
@@ -61,6 +62,21 @@ public class EsslTests
         await using var h = await StartAsync(zk.Port, backfill: true);
         await Harness.Until(() => h.Of("punch").Count == 4);
         Assert.Equal(["101", "102", "101", "103"], h.Of("punch").Select(e => e.Data["userId"]));
+    }
+
+    [Fact]
+    public async Task A_terminal_with_a_comm_key_and_five_16_byte_records_gives_all_five_punches()
+    {
+        // 5 x 16 bytes is also 2 x 40 bytes: only the record count tells them apart.
+        using var zk = new ZkTerminal(commKey: 123456, recordSize: 16);
+        for (var i = 0; i < 5; i++)
+            zk.Add($"{201 + i}", Day.AddHours(8 + i), state: i % 2);
+        await using var h = await StartAsync(zk.Port, backfill: true, password: 123456);
+
+        await Harness.Until(() => h.Of("punch").Count == 5);
+        Assert.Equal(["201", "202", "203", "204", "205"], h.Of("punch").Select(e => e.Data["userId"]));
+        Assert.Equal(["check-in", "check-out", "check-in", "check-out", "check-in"], h.Of("punch").Select(e => e.Data["direction"]));
+        Assert.Equal("2026-03-05T12:00:00", h.Of("punch")[4].Data["punchTime"]);
     }
 
     private static async Task<IReadOnlyDictionary<string, object>> FetchAsync(Harness h, Dictionary<string, object> data)

@@ -8,14 +8,20 @@ namespace ObteFen.Plugins.Tests;
 
 public class MqttTests
 {
+    private static async Task<MqttServer> BrokerAsync(int port)
+    {
+        var factory = new MqttServerFactory();
+        var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder()
+            .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
+        await broker.StartAsync();
+        return broker;
+    }
+
     [Fact]
     public async Task Subscribed_messages_arrive_and_bus_events_are_published_under_the_prefix_but_not_echoed()
     {
         var port = TcpStandIn.FreePort();
-        var factory = new MqttServerFactory();
-        using var broker = factory.CreateMqttServer(factory.CreateServerOptionsBuilder()
-            .WithDefaultEndpoint().WithDefaultEndpointBoundIPAddress(IPAddress.Loopback).WithDefaultEndpointPort(port).Build());
-        await broker.StartAsync();
+        using var broker = await BrokerAsync(port);
 
         var received = new ConcurrentQueue<(string Topic, string Payload)>();
         using var watcher = new MqttClientFactory().CreateMqttClient();
@@ -44,5 +50,24 @@ public class MqttTests
         var (topic, payload) = Assert.Single(received);
         Assert.Equal("out/gps/position", topic);
         Assert.Equal("""{"lat":1.5}""", payload);
+    }
+
+    [Fact]
+    public async Task A_broker_down_at_startup_is_connected_and_subscribed_once_it_is_up()
+    {
+        var port = TcpStandIn.FreePort();
+        await using var h = await Harness.StartAsync("mqtt", "Mqtt", "MqttPlugin", new()
+        {
+            ["Host"] = "127.0.0.1", ["Port"] = port.ToString(), ["Topics"] = "plant/#",
+        });
+        Assert.True(h.Logs.Has(Microsoft.Extensions.Logging.LogLevel.Warning, "MQTT plugin: could not connect"));
+
+        using var broker = await BrokerAsync(port);
+        await Harness.Until(() => h.Logs.Has(Microsoft.Extensions.Logging.LogLevel.Information, "MQTT connected"), 20);
+        await broker.InjectApplicationMessage(new InjectedMqttApplicationMessage(
+            new MqttApplicationMessageBuilder().WithTopic("plant/line2/temp").WithPayload("19").Build()));
+        await Harness.Until(() => h.Of("mqtt-message").Count == 1);
+        Assert.Equal("plant/line2/temp", h.Of("mqtt-message")[0].Data["topic"]);
+        await h.Plugin.StopAsync(CancellationToken.None); // while the broker is still up
     }
 }

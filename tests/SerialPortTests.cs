@@ -7,18 +7,18 @@ namespace ObteFen.Plugins.Tests;
 public class SerialPortTests
 {
     [Fact]
-    public async Task Barcode_scanned_on_the_port_arrives_as_one_scan_event()
+    public async Task Barcodes_scanned_on_the_port_arrive_as_one_scan_event_each()
     {
         using var pty = new PtyPair();
         await using var h = await Harness.StartAsync("barcode", "Barcode", "BarcodePlugin", new() { ["PortName"] = pty.PortName });
         Assert.False(h.Logs.Has(Microsoft.Extensions.Logging.LogLevel.Warning, "could not open"));
 
-        await File.WriteAllTextAsync(pty.DeviceEnd, "ABC123\r");
+        // Two codes in one write reach the plugin in one DataReceived.
+        await File.WriteAllTextAsync(pty.DeviceEnd, "ABC123\rDEF456\r");
 
-        await Harness.Until(() => h.Of("scan").Count == 1);
-        var scan = Assert.Single(h.Of("scan"));
-        Assert.Equal("ABC123", scan.Data["barcode"]);
-        Assert.Equal("barcode", scan.Source);
+        await Harness.Until(() => h.Of("scan").Count == 2);
+        Assert.Equal(["ABC123", "DEF456"], h.Of("scan").Select(e => e.Data["barcode"]));
+        Assert.Equal("barcode", h.Of("scan")[0].Source);
     }
 
     [Fact]
@@ -28,10 +28,10 @@ public class SerialPortTests
         await using var h = await Harness.StartAsync("serial", "Serial", "SerialPlugin", new() { ["PortName"] = pty.PortName });
         await using var device = new FileStream(pty.DeviceEnd, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1, useAsync: false);
 
-        device.Write("W: 12.50 kg\r"u8);
+        device.Write("W: 12.50 kg\rW: 12.75 kg\r"u8);
         device.Flush();
-        await Harness.Until(() => h.Of("serial-data").Count == 1);
-        Assert.Equal("W: 12.50 kg", h.Of("serial-data")[0].Data["line"]);
+        await Harness.Until(() => h.Of("serial-data").Count == 2);
+        Assert.Equal(["W: 12.50 kg", "W: 12.75 kg"], h.Of("serial-data").Select(e => e.Data["line"]));
 
         await h.Bus.PublishAsync(new() { Source = "host", Type = "serial-write", Data = new Dictionary<string, object> { ["text"] = "TARE\r" } });
         var buf = new byte[5];

@@ -23,6 +23,21 @@ public class UhfReaderTests
     }
 
     [Fact]
+    public async Task A_stop_while_the_reader_is_opening_waits_for_it_and_disconnects_it()
+    {
+        using var reader = new LineServer("E28011700000020A1B2C3D4E,1,-61");
+        await using var h = await Harness.StartAsync("uhfreader", "UhfReader", "UhfReaderPlugin", new() { ["Host"] = $"127.0.0.1:{reader.Port}" });
+        await h.Plugin.StopAsync(CancellationToken.None); // at once: the reader is still being opened
+        var reads = h.Of("tag-read").Count;
+        await Task.Delay(1000);
+
+        var log = h.Logs.Lines.Select(l => l.Message).ToList();
+        var started = log.FindIndex(m => m.Contains("UHF reader inventory started"));
+        Assert.InRange(started, 0, log.FindIndex(m => m.Contains("UHF reader plugin stopped.")));
+        Assert.Equal(reads, h.Of("tag-read").Count);
+    }
+
+    [Fact]
     public async Task Tag_write_answers_ok_false_with_the_reason()
     {
         await using var h = await Harness.StartAsync("uhfreader", "UhfReader", "UhfReaderPlugin", new() { ["Host"] = "" });

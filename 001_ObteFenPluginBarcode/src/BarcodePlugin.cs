@@ -75,21 +75,25 @@ public sealed class BarcodePlugin : IPlugin, IAsyncDisposable
         {
             // ReadLine blocks until a CR arrives or ReadTimeout (500 ms) expires, so a partial
             // code waits for a later DataReceived call instead of being split into two scans.
-            var code = _port.ReadLine().Trim();
-            if (code.Length == 0) return; // ignore stray newlines
-
-            var evt = new DeviceEvent
+            // One DataReceived can carry several codes, so codes are read while bytes remain.
+            while (_port.BytesToRead > 0)
             {
-                Source = Id,
-                Type = "scan",
-                TimestampUtc = DateTimeOffset.UtcNow,
-                Data = new Dictionary<string, object?> { ["barcode"] = code },
-            };
+                var code = _port.ReadLine().Trim();
+                if (code.Length == 0) continue; // ignore stray newlines
 
-            _context.Logger.LogInformation("Barcode scan: {Barcode}", code);
-            // The publish task is discarded so this serial event thread does not wait on the bus;
-            // any failure it reports is not observed here.
-            _ = _context.Bus.PublishAsync(evt);
+                var evt = new DeviceEvent
+                {
+                    Source = Id,
+                    Type = "scan",
+                    TimestampUtc = DateTimeOffset.UtcNow,
+                    Data = new Dictionary<string, object?> { ["barcode"] = code },
+                };
+
+                _context.Logger.LogInformation("Barcode scan: {Barcode}", code);
+                // The publish task is discarded so this serial event thread does not wait on the bus;
+                // any failure it reports is not observed here.
+                _ = _context.Bus.PublishAsync(evt);
+            }
         }
         catch (System.TimeoutException) { /* no full line yet */ }
         catch (Exception ex)

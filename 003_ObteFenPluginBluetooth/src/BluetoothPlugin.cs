@@ -47,9 +47,9 @@ public sealed class BluetoothPlugin : IPlugin, IAsyncDisposable
         }
         // Linked to the host token so either host shutdown or StopAsync ends the read loop.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // The loop runs in the background and StartAsync reports success before any connection
-        // exists; connection failures show up only in the log.
-        _loop = ReadLoopAsync(address, _cts.Token);
+        // The loop runs on the thread pool, since its first connect blocks, and StartAsync reports
+        // success before any connection exists; connection failures show up only in the log.
+        _loop = Task.Run(() => ReadLoopAsync(address, _cts.Token));
         context.Logger.LogInformation("Bluetooth plugin connecting to {Addr}.", address);
         return Task.CompletedTask;
     }

@@ -80,6 +80,10 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
             {
                 log.LogWarning("GPS receiver {Host}:{Port} unreachable; retrying in 5s.", host, port);
             }
+            catch (Exception ex)
+            {
+                log.LogWarning(ex, "GPS receiver {Host}:{Port} read failed; retrying in 5s.", host, port);
+            }
             // The delay also follows a clean disconnect, not just an error, so a receiver that
             // accepts and drops at once is retried at most every 5 s.
             try { await Task.Delay(TimeSpan.FromSeconds(5), ct); }
@@ -108,9 +112,8 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
                 lon = Nmea(f[4], f[5], 3);
                 return true;
             }
-            // The RMC status field (f[2]) is not checked, so any RMC with a latitude is published,
-            // whatever its status.
-            if (type.EndsWith("RMC") && f.Length > 6 && f[3].Length > 0)
+            // Only an RMC with status "A" (valid) holds a fix; "V" may still carry a stale position.
+            if (type.EndsWith("RMC") && f.Length > 6 && f[2] == "A" && f[3].Length > 0)
             {
                 // $..RMC,time,status,lat,N,lon,E,...
                 lat = Nmea(f[3], f[4], 2);

@@ -15,6 +15,8 @@ public sealed class MqttPlugin : IPlugin, IAsyncDisposable
     private IPluginContext? _context;
     private IMqttClient? _client;
     private IDisposable? _busSub;
+    private CancellationTokenSource? _cts;
+    private Task? _loop;
     private string _publishPrefix = "obtefen";
 
     public string Id => "mqtt";
@@ -53,14 +55,44 @@ public sealed class MqttPlugin : IPlugin, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            // Degrade, don't crash the appliance, if the broker is down.
-            context.Logger.LogWarning(ex, "MQTT plugin: could not connect to {Host}:{Port}; idling.", host, port);
-            return;
+            // Degrade, don't crash the appliance, if the broker is down; the loop below retries.
+            context.Logger.LogWarning(ex, "MQTT plugin: could not connect to {Host}:{Port}; retrying in 5s.", host, port);
         }
+
+        // Linked to the host token so either host shutdown or StopAsync ends the reconnect loop.
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        _loop = ReconnectLoopAsync(opts.Build(), topics, host, port, _cts.Token);
 
         // Opt-in south path: mirror bus events out as MQTT messages.
         if (string.Equals(cfg.GetValueOrDefault("PublishBusEvents"), "true", StringComparison.OrdinalIgnoreCase))
             _busSub = context.Bus.Subscribe(null, ForwardToMqttAsync);
+    }
+
+    /// <summary>
+    /// Every 5 s, reconnects a client that is down (broker down at startup, restarted or the network
+    /// dropped) and subscribes its topics again, since a new clean session holds none.
+    /// </summary>
+    private async Task ReconnectLoopAsync(MqttClientOptions options, string[] topics, string host, int port, CancellationToken ct)
+    {
+        var log = _context!.Logger;
+        while (!ct.IsCancellationRequested)
+        {
+            try { await Task.Delay(TimeSpan.FromSeconds(5), ct); }
+            catch (OperationCanceledException) { break; }
+            if (_client!.IsConnected) continue;
+            try
+            {
+                await _client.ConnectAsync(options, ct);
+                foreach (var t in topics)
+                    await _client.SubscribeAsync(t, MqttQualityOfServiceLevel.AtMostOnce, ct);
+                log.LogInformation("MQTT connected to {Host}:{Port}; subscribed to {Topics}.", host, port, string.Join(", ", topics));
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
+            catch (Exception ex)
+            {
+                log.LogWarning("MQTT broker {Host}:{Port} error ({Msg}); retrying in 5s.", host, port, ex.Message);
+            }
+        }
     }
 
     private async Task OnMessageAsync(MqttApplicationMessageReceivedEventArgs e)
@@ -99,6 +131,8 @@ public sealed class MqttPlugin : IPlugin, IAsyncDisposable
         // The bus subscription is disposed before disconnecting, so no forward is attempted
         // against a client that is closing.
         _busSub?.Dispose();
+        if (_cts is not null) await _cts.CancelAsync();
+        if (_loop is not null) await _loop;
         if (_client is not null)
         {
             _client.ApplicationMessageReceivedAsync -= OnMessageAsync;
@@ -107,5 +141,5 @@ public sealed class MqttPlugin : IPlugin, IAsyncDisposable
         _context?.Logger.LogInformation("MQTT plugin stopped.");
     }
 
-    public ValueTask DisposeAsync() { _client?.Dispose(); return ValueTask.CompletedTask; }
+    public ValueTask DisposeAsync() { _client?.Dispose(); _cts?.Dispose(); return ValueTask.CompletedTask; }
 }

@@ -95,6 +95,10 @@ public sealed class RfidPlugin : IPlugin
             {
                 log.LogWarning("RFID reader {Host}:{Port} unreachable; retrying in 5s.", host, port);
             }
+            catch (Exception ex)
+            {
+                log.LogWarning(ex, "RFID reader {Host}:{Port} read failed; retrying in 5s.", host, port);
+            }
             // Every exit from the inner loop lands here, including a clean close by the reader and
             // an ignored exception, so reconnects are always at least 5 s apart and never
             // tight-loop.

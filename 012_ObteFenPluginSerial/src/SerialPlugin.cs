@@ -80,20 +80,24 @@ public sealed class SerialPlugin : IPlugin, IAsyncDisposable
             // ReadLine blocks up to ReadTimeout (500 ms) waiting for NewLine; DataReceived can
             // fire mid-line, so a timeout here is expected. Trim also drops a stray '\n' left by
             // CRLF devices when NewLine is "\r".
-            var line = _port.ReadLine().Trim();
-            if (line.Length == 0) return;
-
-            _context.Logger.LogInformation("Serial data: {Line}", line);
-
-            // Not awaited: this handler runs on a SerialPort thread and must return quickly, so
-            // publish failures are not observed here.
-            _context.Bus.PublishAsync(new DeviceEvent
+            // One DataReceived can carry several lines, so lines are read while bytes remain.
+            while (_port.BytesToRead > 0)
             {
-                Source = Id,
-                Type = "serial-data",
-                TimestampUtc = DateTimeOffset.UtcNow,
-                Data = new Dictionary<string, object?> { ["line"] = line },
-            });
+                var line = _port.ReadLine().Trim();
+                if (line.Length == 0) continue;
+
+                _context.Logger.LogInformation("Serial data: {Line}", line);
+
+                // Not awaited: this handler runs on a SerialPort thread and must return quickly, so
+                // publish failures are not observed here.
+                _context.Bus.PublishAsync(new DeviceEvent
+                {
+                    Source = Id,
+                    Type = "serial-data",
+                    TimestampUtc = DateTimeOffset.UtcNow,
+                    Data = new Dictionary<string, object?> { ["line"] = line },
+                });
+            }
         }
         catch (TimeoutException)
         {

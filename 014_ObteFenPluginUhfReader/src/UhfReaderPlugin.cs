@@ -26,6 +26,7 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
     private Reader? _reader;
     private volatile bool _reading;
     private IDisposable? _writeSub;
+    private Task? _open;
 
     public string Id => "uhfreader";
 
@@ -53,8 +54,9 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
         var antennas = ParseAntennas(cfg.GetValueOrDefault("Antennas"));
         int? power = int.TryParse(cfg.GetValueOrDefault("Power"), out var p) ? p : null;
 
-        // Connect/init/read stay off the caller's thread — opening the reader blocks.
-        _ = Task.Run(() =>
+        // Connect/init/read stay off the caller's thread — opening the reader blocks. Stop waits for
+        // this task, so a reader opened while stopping is still disconnected.
+        _open = Task.Run(() =>
         {
             try
             {
@@ -195,8 +197,9 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
             _reader.TagsRead -= OnTagsRead;
             _reader.ReadException -= OnReadException;
             // StopReading is skipped when inventory never started.
-            if (_reading) _reader.StopReading();
-            _reader.Disconnect();
+            // Disconnect runs even when StopReading throws, e.g. after a dropped connection.
+            try { if (_reading) _reader.StopReading(); }
+            finally { _reader.Disconnect(); }
         }
         catch
         {
@@ -268,23 +271,24 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
         return (false, "RFID tag encoding not yet enabled for this reader.");
     }
 
-    public Task StopAsync(CancellationToken ct)
+    public async Task StopAsync(CancellationToken ct)
     {
         // Unsubscribes first so no tag-write command runs against a reader that is being
         // disconnected.
         _writeSub?.Dispose();
+        // The open task catches its own failures; only a start cancelled before it ran ends in a throw.
+        if (_open is not null) { try { await _open; } catch (OperationCanceledException) { } }
         SafeDisconnect();
         var ctx = _context;
-        if (ctx is null) return Task.CompletedTask;
+        if (ctx is null) return;
         ctx.Logger.LogInformation("UHF reader plugin stopped.");
-        return Task.CompletedTask;
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
         // Repeating this after StopAsync does nothing, because SafeDisconnect returns early once
         // _reader is null.
+        if (_open is not null) { try { await _open; } catch (OperationCanceledException) { } }
         SafeDisconnect();
-        return ValueTask.CompletedTask;
     }
 }

@@ -43,9 +43,9 @@ public sealed class UsbHidPlugin : IPlugin
 
         // Linked so that either the host token or StopAsync's CancelAsync stops the loop.
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        // Not awaited: StartAsync returns at once and the loop runs on, so StopAsync must await
-        // _loop to observe its end.
-        _loop = ReadLoopAsync(vid.Value, pid.Value, _cts.Token);
+        // Not awaited, and on the thread pool because its reads block: StartAsync returns at once
+        // and the loop runs on, so StopAsync must await _loop to observe its end.
+        _loop = Task.Run(() => ReadLoopAsync(vid.Value, pid.Value, _cts.Token));
         context.Logger.LogInformation("USB HID plugin watching VID=0x{Vid:X4} PID=0x{Pid:X4}.", vid, pid);
         return Task.CompletedTask;
     }
@@ -97,7 +97,11 @@ public sealed class UsbHidPlugin : IPlugin
                         }, ct);
                     }
                     catch (TimeoutException) { /* no report within the read timeout */ }
-                    catch (Exception) { break; } // disconnected — outer loop reopens
+                    catch (Exception ex)
+                    {
+                        log.LogWarning(ex, "USB HID read failed; reopening the device.");
+                        break; // disconnected — outer loop reopens
+                    }
                 }
             }
         }

@@ -4,7 +4,9 @@ using ObteFen.StandIns;
 switch (args.FirstOrDefault())
 {
     case "zk" when args.Length >= 2:
-        using (var zk = new ZkTerminal(int.Parse(args[1])))
+        // Optional key=<comm key> and size=16 (record size; 40 without it) follow the punches file.
+        var zkOptions = args.Skip(3).Select(a => a.Split('=')).ToDictionary(a => a[0], a => int.Parse(a[1]));
+        using (var zk = new ZkTerminal(int.Parse(args[1]), zkOptions.GetValueOrDefault("key"), zkOptions.GetValueOrDefault("size", 40)))
         {
             // Punch lines: userId,yyyy-MM-dd HH:mm:ss[,verify[,state]]; more can be typed on stdin.
             if (args.Length > 2) zk.AddLines(File.ReadAllLines(args[2]));
@@ -45,7 +47,7 @@ switch (args.FirstOrDefault())
         }
         break;
     default:
-        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv] | modbus <port> [holding=..] [input=..] [coils=..]"
+        Console.Error.WriteLine("usage: StandIns zk <port> [punches.csv [key=N] [size=16]] | modbus <port> [holding=..] [input=..] [coils=..]"
             + " | opcua <port> [nodeId=value ...] | tally <port> <folder of company.xml, vouchers.xml, masters.xml>");
         return 2;
 }

@@ -51,6 +51,12 @@ internal sealed class ZkClient(string host, int port, int password, ILogger logg
     /// <summary>Reads the full attendance buffer (punches since the device's last clear).</summary>
     public async Task<IReadOnlyList<AttendanceRecord>> ReadAttendanceAsync(CancellationToken ct)
     {
+        // The record count (the ninth int of the free-sizes reply) sets the record size.
+        (int sizesReply, byte[] sizes) = await SendAsync(ZkProtocol.CMD_GET_FREE_SIZES, [], ct);
+        if (sizesReply != ZkProtocol.CMD_ACK_OK || sizes.Length < 36)
+            throw new ZkException($"Device did not report its record count (reply {sizesReply}).");
+        int count = BinaryPrimitives.ReadInt32LittleEndian(sizes.AsSpan(32));
+
         // Sent raw rather than via SendAsync because the reply may be any of several commands, and
         // the loop below handles each one.
         await SendRawAsync(ZkProtocol.CMD_ATTLOG_RRQ, [], ct);
@@ -94,11 +100,11 @@ internal sealed class ZkClient(string host, int port, int password, ILogger logg
         }
 
         byte[] bytes = buffer.ToArray();
-        // Trim to the announced total so bytes past it don't shift the record size detection.
+        // Trim to the announced total so bytes past it don't break the record size.
         if (expected is { } len && bytes.Length > len)
             bytes = bytes[..len];
         logger.LogDebug("eSSL {Host}: attendance buffer {Bytes} bytes.", host, bytes.Length);
-        return ZkProtocol.ParseAttendance(bytes);
+        return ZkProtocol.ParseAttendance(bytes, count);
     }
 
     public async Task ExitAsync(CancellationToken ct)

@@ -16,6 +16,7 @@ internal static class ZkProtocol
     public const int CMD_DISABLE_DEVICE = 1003;
     public const int CMD_AUTH = 1102;
     public const int CMD_ATTLOG_RRQ = 13; // read attendance records
+    public const int CMD_GET_FREE_SIZES = 50; // record counts and capacities
 
     // Replies.
     public const int CMD_ACK_OK = 2000;
@@ -114,18 +115,20 @@ internal static class ZkProtocol
         BinaryPrimitives.WriteUInt32LittleEndian(temp, k);
         temp[0] = (byte)((byte)'Z' ^ temp[0]);
         temp[1] = (byte)((byte)'K' ^ temp[1]);
-        temp[2] = (byte)(temp[2] ^ 0);
-        temp[3] = (byte)(0 ^ temp[3]);
+        temp[2] = (byte)((byte)'S' ^ temp[2]);
+        temp[3] = (byte)((byte)'O' ^ temp[3]);
+        // The two 16-bit halves then swap places.
+        temp = [temp[2], temp[3], temp[0], temp[1]];
 
         for (int i = 0; i < 4; i++)
         {
             int b = temp[i];
             switch (i)
             {
-                case 0: temp[i] = (byte)(b ^ (byte)'Z'); break;
-                case 1: temp[i] = (byte)(b ^ (byte)'K'); break;
-                // ticks (default 50) is XORed into the two high bytes.
-                case 2: temp[i] = (byte)(b ^ ticks); break;
+                // ticks (default 50) is XORed into every byte but the third, which is ticks itself.
+                case 0: temp[i] = (byte)(b ^ ticks); break;
+                case 1: temp[i] = (byte)(b ^ ticks); break;
+                case 2: temp[i] = (byte)ticks; break;
                 default: temp[i] = (byte)(b ^ ticks); break;
             }
         }
@@ -158,21 +161,18 @@ internal static class ZkProtocol
 
     /// <summary>
     /// Parses the concatenated CMD_DATA payload into attendance records. Record
-    /// size is detected from the buffer length: 40-byte vs 16-/8-byte records.
+    /// size is the buffer length over the record count: 40-byte vs 16-/8-byte records.
     /// </summary>
-    public static IReadOnlyList<AttendanceRecord> ParseAttendance(byte[] data)
+    public static IReadOnlyList<AttendanceRecord> ParseAttendance(byte[] data, int count)
     {
         var records = new List<AttendanceRecord>();
-        if (data.Length == 0)
+        if (data.Length == 0 || count <= 0)
             return records;
 
-        // 40 is tried first, so an 80-byte buffer is read as two 40-byte records and a 48-byte one
-        // as three 16-byte records. Lengths divisible by none of these yield no records.
-        int size = data.Length % 40 == 0 ? 40
-                 : data.Length % 16 == 0 ? 16
-                 : data.Length % 8 == 0 ? 8
-                 : 0;
-        if (size == 0)
+        // The length alone cannot tell the size (80 bytes are two 40-byte or five 16-byte records),
+        // so the device's record count decides. Any other size yields no records.
+        int size = data.Length % count == 0 ? data.Length / count : 0;
+        if (size is not (40 or 16 or 8))
             return records;
 
         // The size divides the length, so every byte falls into exactly one record.
@@ -195,13 +195,12 @@ internal static class ZkProtocol
             }
             else
             {
-                // 2 uid / 1 state / time at offset 4
+                // 2 uid / 1 state (8-byte records) / time at offset 4 / state at 8 (16-byte records)
                 int uid = BinaryPrimitives.ReadUInt16LittleEndian(r[..2]);
                 // Short records carry no PIN, so the internal user number is used as the user id.
                 string userId = uid.ToString();
-                // The size here is always 16 or 8, so both guards hold and the state and time are
-                // always read.
-                int state = size >= 4 ? r[2] : 0;
+                // The size here is always 16 or 8, so the guard holds and the time is always read.
+                int state = size == 16 ? r[8] : r[2];
                 DateTime time = size >= 8 ? DecodeTime(r.Slice(4, 4)) : DateTime.MinValue;
                 if (time != DateTime.MinValue)
                     records.Add(new AttendanceRecord(userId, time, 0, state, uid));
