@@ -90,8 +90,8 @@ public sealed class BarcodePlugin : IPlugin, IAsyncDisposable
                 };
 
                 _context.Logger.LogInformation("Barcode scan: {Barcode}", code);
-                // The publish task is discarded so this serial event thread does not wait on the bus;
-                // any failure it reports is not observed here.
+                // The publish task is discarded so this serial event thread does not wait on the
+                // bus; any failure it reports is not observed here.
                 _ = _context.Bus.PublishAsync(evt);
             }
         }

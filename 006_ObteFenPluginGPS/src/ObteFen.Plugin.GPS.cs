@@ -112,7 +112,8 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
                 lon = Nmea(f[4], f[5], 3);
                 return true;
             }
-            // Only an RMC with status "A" (valid) holds a fix; "V" may still carry a stale position.
+            // Only an RMC with status "A" (valid) holds a fix; "V" may still carry a stale
+            // position.
             if (type.EndsWith("RMC") && f.Length > 6 && f[2] == "A" && f[3].Length > 0)
             {
                 // $..RMC,time,status,lat,N,lon,E,...

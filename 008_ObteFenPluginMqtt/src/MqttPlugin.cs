@@ -69,8 +69,8 @@ public sealed class MqttPlugin : IPlugin, IAsyncDisposable
     }
 
     /// <summary>
-    /// Every 5 s, reconnects a client that is down (broker down at startup, restarted or the network
-    /// dropped) and subscribes its topics again, since a new clean session holds none.
+    /// Every 5 s, reconnects a client that is down (broker down at startup, restarted or the
+    /// network dropped) and subscribes its topics again, since a new clean session holds none.
     /// </summary>
     private async Task ReconnectLoopAsync(MqttClientOptions options, string[] topics, string host, int port, CancellationToken ct)
     {

@@ -88,8 +88,8 @@ public sealed class SerialPlugin : IPlugin, IAsyncDisposable
 
                 _context.Logger.LogInformation("Serial data: {Line}", line);
 
-                // Not awaited: this handler runs on a SerialPort thread and must return quickly, so
-                // publish failures are not observed here.
+                // Not awaited: this handler runs on a SerialPort thread and must return quickly,
+                // so publish failures are not observed here.
                 _context.Bus.PublishAsync(new DeviceEvent
                 {
                     Source = Id,

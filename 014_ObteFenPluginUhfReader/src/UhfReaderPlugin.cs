@@ -54,8 +54,8 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
         var antennas = ParseAntennas(cfg.GetValueOrDefault("Antennas"));
         int? power = int.TryParse(cfg.GetValueOrDefault("Power"), out var p) ? p : null;
 
-        // Connect/init/read stay off the caller's thread — opening the reader blocks. Stop waits for
-        // this task, so a reader opened while stopping is still disconnected.
+        // Connect/init/read stay off the caller's thread — opening the reader blocks. Stop waits
+        // for this task, so a reader opened while stopping is still disconnected.
         _open = Task.Run(() =>
         {
             try
@@ -196,8 +196,8 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
         {
             _reader.TagsRead -= OnTagsRead;
             _reader.ReadException -= OnReadException;
-            // StopReading is skipped when inventory never started.
-            // Disconnect runs even when StopReading throws, e.g. after a dropped connection.
+            // StopReading is skipped when inventory never started. Disconnect runs even when
+            // StopReading throws, e.g. after a dropped connection.
             try { if (_reading) _reader.StopReading(); }
             finally { _reader.Disconnect(); }
         }
@@ -276,7 +276,8 @@ public sealed class UhfReaderPlugin : IPlugin, IAsyncDisposable
         // Unsubscribes first so no tag-write command runs against a reader that is being
         // disconnected.
         _writeSub?.Dispose();
-        // The open task catches its own failures; only a start cancelled before it ran ends in a throw.
+        // The open task catches its own failures; only a start cancelled before it ran ends in a
+        // throw.
         if (_open is not null) { try { await _open; } catch (OperationCanceledException) { } }
         SafeDisconnect();
         var ctx = _context;

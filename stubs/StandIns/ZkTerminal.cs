@@ -44,7 +44,8 @@ public sealed class ZkTerminal(int port = 0, int commKey = 0, int recordSize = 4
     {
         var session = 0;
         var authed = commKey == 0;
-        // The punches counted by GET_FREE_SIZES are the ones sent, as on a terminal disabled for the read.
+        // The punches counted by GET_FREE_SIZES are the ones sent, as on a terminal disabled for
+        // the read.
         Punch[]? held = null;
         while (true)
         {
@@ -106,8 +107,8 @@ public sealed class ZkTerminal(int port = 0, int commKey = 0, int recordSize = 4
         }
     }
 
-    /// <summary>40-byte records: uid, 24-byte user id, verify, packed time, state, 8 reserved. 16-byte
-    /// records: uid as 32 bits, packed time, state, 7 reserved.</summary>
+    /// <summary>40-byte records: uid, 24-byte user id, verify, packed time, state, 8 reserved.
+    /// 16-byte records: uid as 32 bits, packed time, state, 7 reserved.</summary>
     private byte[] Records(Punch[]? punches)
     {
         if (punches is null) lock (_punches) punches = _punches.ToArray();
@@ -135,9 +136,9 @@ public sealed class ZkTerminal(int port = 0, int commKey = 0, int recordSize = 4
         return data;
     }
 
-    /// <summary>The CMD_AUTH value for a comm key: its bits reversed plus the session id, XORed with
-    /// "ZKSO", the 16-bit halves swapped, then each byte XORed with 50 (the ticks) but the third,
-    /// which is 50.</summary>
+    /// <summary>The CMD_AUTH value for a comm key: its bits reversed plus the session id, XORed
+    /// with "ZKSO", the 16-bit halves swapped, then each byte XORed with 50 (the ticks) but the
+    /// third, which is 50.</summary>
     private static byte[] AuthKey(int key, int session)
     {
         uint reversed = 0;

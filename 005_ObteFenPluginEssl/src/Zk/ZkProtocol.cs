@@ -195,7 +195,7 @@ internal static class ZkProtocol
             }
             else
             {
-                // 2 uid / 1 state (8-byte records) / time at offset 4 / state at 8 (16-byte records)
+                // 2 uid / 1 state (8-byte records) / time at offset 4 / state at 8 (16-byte)
                 int uid = BinaryPrimitives.ReadUInt16LittleEndian(r[..2]);
                 // Short records carry no PIN, so the internal user number is used as the user id.
                 string userId = uid.ToString();
