@@ -108,8 +108,8 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
             if (type.EndsWith("GGA") && f.Length > 5 && f[2].Length > 0)
             {
                 // $..GGA,time,lat,N,lon,E,quality,...
-                lat = Nmea(f[2], f[3], 2);
-                lon = Nmea(f[4], f[5], 3);
+                lat = Degrees(f[2], f[3], 2);
+                lon = Degrees(f[4], f[5], 3);
                 return true;
             }
             // Only an RMC with status "A" (valid) holds a fix; "V" may still carry a stale
@@ -117,8 +117,8 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
             if (type.EndsWith("RMC") && f.Length > 6 && f[2] == "A" && f[3].Length > 0)
             {
                 // $..RMC,time,status,lat,N,lon,E,...
-                lat = Nmea(f[3], f[4], 2);
-                lon = Nmea(f[5], f[6], 3);
+                lat = Degrees(f[3], f[4], 2);
+                lon = Degrees(f[5], f[6], 3);
                 return true;
             }
         }
@@ -133,7 +133,7 @@ public sealed class GpsPlugin : IPlugin, IAsyncDisposable
     /// NMEA coordinate (ddmm.mmmm / dddmm.mmmm) + hemisphere to signed
     /// decimal degrees.
     /// </summary>
-    private static double Nmea(string value, string hemisphere, int degDigits)
+    private static double Degrees(string value, string hemisphere, int degDigits)
     {
         // Degrees are the first degDigits characters and minutes the rest, e.g. "4807.038" with 2
         // digits gives 48 + 7.038/60 = 48.1173. A value shorter than degDigits throws, and

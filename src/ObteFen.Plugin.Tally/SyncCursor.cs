@@ -2,7 +2,7 @@ namespace ObteFen.Plugin.Tally;
 
 /// <summary>
 /// Incremental-sync cursor: the company, the high-water AlterIDs and a short,
-/// bounded window of recently rendered lateral-line keys.
+/// bounded window of recently published record keys.
 /// </summary>
 internal sealed record SyncCursor(
     string? Company,
@@ -23,7 +23,7 @@ internal sealed record SyncCursor(
     /// </summary>
     public bool IsSeeded => VoucherAlterId > 0 || MasterAlterId > 0 || RecentKeys.Count > 0;
 
-    /// <summary>Append freshly-rendered lateral-line keys and bound the window.</summary>
+    /// <summary>Append freshly published record keys and bound the window.</summary>
     public SyncCursor WithKeys(IEnumerable<string> keys)
     {
         // Duplicates are kept as they come, so one key appended twice takes two slots in the

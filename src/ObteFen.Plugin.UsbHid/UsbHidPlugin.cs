@@ -36,7 +36,7 @@ public sealed class UsbHidPlugin : IPlugin
             foreach (var d in DeviceList.Local.GetHidDevices())
             {
                 context.Logger.LogInformation("  HID device: VID=0x{Vid:X4} PID=0x{Pid:X4} — {Name}",
-                    d.VendorID, d.ProductID, Safe(d));
+                    d.VendorID, d.ProductID, DisplayName(d));
             }
             return Task.CompletedTask;
         }
@@ -64,7 +64,7 @@ public sealed class UsbHidPlugin : IPlugin
                 catch (OperationCanceledException) { break; }
                 continue;
             }
-            log.LogInformation("USB HID device opened: {Name}.", Safe(device));
+            log.LogInformation("USB HID device opened: {Name}.", DisplayName(device));
             using (stream)
             {
                 stream.ReadTimeout = 500;
@@ -117,7 +117,7 @@ public sealed class UsbHidPlugin : IPlugin
         return int.TryParse(s, out var dec) ? dec : null;
     }
 
-    private static string Safe(HidDevice d)
+    private static string DisplayName(HidDevice d)
     {
         // Reading the friendly name can throw on some platforms, so fall back to the device path.
         try { return d.GetFriendlyName() ?? d.DevicePath; } catch { return d.DevicePath; }

@@ -90,7 +90,7 @@ internal static class TallyParser
             foreach (var field in node.Elements())
             {
                 if (field.HasElements) continue; // structured sub-trees are read explicitly below.
-                var key = Camel(field.Name.LocalName);
+                var key = FieldKey(field.Name.LocalName);
                 if (key is "name" or "alterid" or "masterid" or "guid") continue;
                 var text = field.Value.Trim();
                 if (text.Length > 0) fields[key] = text;
@@ -213,7 +213,7 @@ internal static class TallyParser
 
     // Tally element local names become the metadata key names: dots removed and lower-cased,
     // e.g. MAILINGNAME→mailingname, OPENINGBALANCE→openingbalance.
-    static string Camel(string name)
+    static string FieldKey(string name)
     {
         name = name.Replace(".", "");
         return name.Length == 0 ? name : char.ToLowerInvariant(name[0]) + name[1..].ToLowerInvariant();
