@@ -95,7 +95,7 @@ public sealed class BarcodePlugin : IPlugin, IAsyncDisposable
                 _ = _context.Bus.PublishAsync(evt);
             }
         }
-        catch (System.TimeoutException) { /* no full line yet */ }
+        catch (TimeoutException) { /* no full line yet */ }
         catch (Exception ex)
         {
             _context.Logger.LogError(ex, "Barcode plugin: error reading from port.");

@@ -60,12 +60,12 @@ public sealed class BluetoothPlugin : IPlugin, IAsyncDisposable
         {
             try
             {
-                using var client = new InTheHand.Net.Sockets.BluetoothClient();
+                using var client = new BluetoothClient();
                 foreach (var device in client.DiscoverDevices())
                     context.Logger.LogInformation("  BT device: {Addr} — {Name}",
                         device.DeviceAddress, device.DeviceName);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 context.Logger.LogWarning(ex, "Bluetooth discovery failed (adapter present?).");
             }
@@ -104,7 +104,7 @@ public sealed class BluetoothPlugin : IPlugin, IAsyncDisposable
                 }
             }
             catch (OperationCanceledException) { break; }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Any non-cancellation failure, from connect, read or publish, is logged and
                 // retried, so the loop only ends on cancellation.

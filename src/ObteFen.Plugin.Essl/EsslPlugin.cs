@@ -38,7 +38,7 @@ namespace ObteFen.Plugin.Essl;
 ///               mode "summary" emits nothing and only reports counts (bufferCount, oldest and
 ///               newest records in the buffer, per-user punch counts).
 /// </summary>
-public sealed partial class EsslPlugin : IPlugin
+public sealed class EsslPlugin : IPlugin
 {
     private readonly SemaphoreSlim _gate = new(1, 1);
 
@@ -167,8 +167,8 @@ public sealed partial class EsslPlugin : IPlugin
         // be dropped.
         var ordered = punches.OrderBy(r => r.Time).ToList();
 
-        // Seeding happens only once a read returns at least one punch. An empty buffer returns at
-        // line 156 with the cursor still null, so the next poll tries to seed again.
+        // Seeding happens only once a read returns at least one punch. An empty buffer returns
+        // above with the cursor still null, so the next poll tries to seed again.
         if (cursor.LastTime is null && !o.Backfill)
         {
             // First run ever: don't flood AlriNo with the device's whole buffered history.
@@ -421,7 +421,7 @@ public sealed partial class EsslPlugin : IPlugin
 
         // From is truncated to midnight only after the comparison with to. A fromDate with a time
         // later than toDate on the same day is therefore rejected.
-        return from > to ? (null, null, "fromDate is after toDate.") : ((DateTime?)from.Date, (DateTime?)to, null);
+        return from > to ? (null, null, "fromDate is after toDate.") : (from.Date, to, null);
     }
 
     private static string? Text(DeviceEvent e, string key) =>

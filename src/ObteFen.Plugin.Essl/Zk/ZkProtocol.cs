@@ -101,22 +101,22 @@ internal static class ZkProtocol
     public static byte[] MakeCommKey(int key, int sessionId, int ticks = 50)
     {
         // Reverse the bit order of the 32-bit key.
-        uint reversed = (uint)key;
+        uint bits = (uint)key;
         uint k = 0;
         for (int i = 0; i < 32; i++)
         {
-            k = (k << 1) | (reversed & 1);
-            reversed >>= 1;
+            k = (k << 1) | (bits & 1);
+            bits >>= 1;
         }
         // Wrapping 32-bit add: the session id is added to the bit-reversed key.
         k = unchecked(k + (uint)sessionId);
 
         var temp = new byte[4];
         BinaryPrimitives.WriteUInt32LittleEndian(temp, k);
-        temp[0] = (byte)((byte)'Z' ^ temp[0]);
-        temp[1] = (byte)((byte)'K' ^ temp[1]);
-        temp[2] = (byte)((byte)'S' ^ temp[2]);
-        temp[3] = (byte)((byte)'O' ^ temp[3]);
+        temp[0] = (byte)('Z' ^ temp[0]);
+        temp[1] = (byte)('K' ^ temp[1]);
+        temp[2] = (byte)('S' ^ temp[2]);
+        temp[3] = (byte)('O' ^ temp[3]);
         // The two 16-bit halves then swap places.
         temp = [temp[2], temp[3], temp[0], temp[1]];
 

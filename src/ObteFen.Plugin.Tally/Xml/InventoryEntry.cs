@@ -1,5 +1,3 @@
-using ObteFen.Plugin.SDK;
-
 namespace ObteFen.Plugin.Tally.Xml;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Xml;
-using ObteFen.Plugin.SDK;
-
 namespace ObteFen.Plugin.Tally.Xml;
 
 // ============================ model ============================
